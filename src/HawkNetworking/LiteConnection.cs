@@ -1,0 +1,9 @@
+using LiteNetLib;
+
+namespace HawkNetworking
+{
+    public class LiteConnection : HawkConnection
+    {
+        public NetPeer Peer;
+    }
+}
