@@ -41,8 +41,35 @@ namespace HawkNetworking
         {
         }
 
+        static HawkNetworkManager Manager
+        {
+            get
+            {
+                if (!ManagerInit)
+                {
+                    ManagerSingleton = HawkNetworkManager.DefaultInstance;
+                    ManagerInit = true;
+                }
+                return ManagerSingleton;
+            }
+        }
+
         protected virtual void Start()
         {
+            // A non-networked instance (FakeInitialize) has nothing to assign.
+            if (!bFakeInitialize)
+            {
+                Manager.Assign(this);
+            }
+        }
+
+        protected virtual void OnDestroy()
+        {
+            onDestroy.Invoke(this);
+            if (HawkNetworkManager.InstanceExists)
+            {
+                Manager.Unassign(this);
+            }
         }
 
         protected virtual void OnValidate()

@@ -420,7 +420,7 @@ namespace HawkNetworking
                 case HawkSocketError.TimedOut:
                     if (!IsServer())
                     {
-                        if (IsConnected())
+                        if (!IsConnected())
                         {
                             OnFailedToConnect(args);
                         }

@@ -183,7 +183,7 @@ namespace HawkNetworking
                     {
                         var player = players[i];
                         if (player.Me)
-                            return;//disgard singleplayer
+                            continue;//the local player needs no message
 
                         if (player == owner)
                         {
