@@ -445,7 +445,7 @@ public class SteamP2PNetworkManager : HawkNetworkManager
         base.SetJoinable(bJoinable);
         if (!SteamClient.IsValid) { return; }
         if (!lobby.Id.IsValid) { return; }
-        lobby.SetJoinable(bJoinable);
+        lobby.SetJoinable(this.bJoinable);
     }
 
     public override bool IsOnlineAvaliable()
