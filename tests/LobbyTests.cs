@@ -1,0 +1,78 @@
+using Xunit;
+
+namespace HawkNetworking.Tests
+{
+    /// <summary>Lobbies, authentication, kicks and the host leaving, between processes.</summary>
+    public class LobbyTests : PeerTest
+    {
+        [Fact]
+        public void ListingShowsTheHostsNameVersionAndCountsWhilePublicAndJoinable()
+        {
+            var host = Host("host Room 3").Do("version 1.2");
+            var lister = Start("Lister");
+
+            lister.Do("list").Expect("lobby Room version=1.2 players=1/4");
+            host.Do("public Private");
+            lister.Do("list").Expect("Lobbies found: 0");
+            host.Do("public Public").Do("joinable false");
+            lister.Do("list").Expect("Lobbies found: 0", 2);
+            host.Do("joinable true");
+            lister.Do("list").Expect("lobby Room", 2);
+        }
+
+        [Fact]
+        public void AuthenticationAcceptsTheRightResponseAndRejectsWithAReason()
+        {
+            var host = Host().Do("auth secret");
+            var good = Start("Good").Do("auth secret").Do("join Room");
+            var bad = Start("Bad").Do("auth guess").Do("join Room");
+
+            good.Expect("connected");
+            host.Expect("accepted Good");
+            bad.Expect("rejected: wrong key");
+            bad.Expect("disconnected");
+            Assert.Empty(host.Lines("accepted Bad"));
+            Assert.Empty(bad.Lines("connected"));
+        }
+
+        [Fact]
+        public void KickingSendsTheReasonAndTheHostLeavingDisconnectsEveryone()
+        {
+            var host = Host();
+            var kicked = Join("Kicked");
+            var stays = Join("Stays");
+
+            host.Do("kick Kicked 7");
+            kicked.Expect("kicked 7");
+            kicked.Expect("disconnected");
+            host.Expect("server kicked Kicked 7");
+            host.Expect("player left Kicked");
+            host.Do("disconnect");
+            stays.Expect("disconnected");
+            Assert.Empty(stays.Lines("kicked"));
+        }
+
+        [Fact]
+        public void ThePlayerLimitAndDisconnectAllTurnPlayersAway()
+        {
+            var host = Host("host Room 2");
+            var first = Join("First");
+            var over = Start("Over").Do("join Room");
+
+            over.Expect("disconnected");
+            Assert.Empty(host.Lines("accepted Over"));
+            host.Do("kickall");
+            first.Expect("disconnected");
+            Assert.Empty(first.Lines("kicked"));
+        }
+
+        [Fact]
+        public void ALockedJoinableStateIgnoresSetJoinable()
+        {
+            var host = Host().Do("lock").Do("joinable false");
+
+            Join("Late");
+            host.Expect("accepted Late");
+        }
+    }
+}

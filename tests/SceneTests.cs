@@ -1,0 +1,58 @@
+using System.Linq;
+using Xunit;
+
+namespace HawkNetworking.Tests
+{
+    /// <summary>Scene objects and scene loading, between processes and in one.</summary>
+    public class SceneTests : PeerTest
+    {
+        static string Id(string objectLine) => objectLine.Split('#')[1].Split(' ')[0];
+
+        [Fact]
+        public void ClientsFollowTheServersScenesAndTheServerHearsOfIt()
+        {
+            var host = Host().Do("load Scenes/Arena");
+            string crate = Id(host.Expect("object Crate B#"));
+            var client = Join("Cli");
+
+            client.Expect("scene loaded Scenes/Arena.unity");
+            Assert.Equal(crate, Id(client.Expect("object Crate B#")));
+            host.Expect("player Cli loaded Scenes/Arena.unity");
+            host.Do("load Scenes/Extra additive addressables");
+            client.Expect("scene loaded Scenes/Extra.unity");
+            client.Expect("object Lamp#");
+            host.Expect("player Cli loaded Scenes/Extra.unity");
+            host.Do("unload Scenes/Extra addressables");
+            client.Expect("scene unloaded Scenes/Extra.unity");
+            host.Expect("player Cli unloaded Scenes/Extra.unity");
+            host.Do("load Scenes/Arena");
+            client.Expect("scene changing started");
+            host.Expect("scene changing finished");
+            client.Expect("scene changing finished");
+            client.Expect("scene loaded Scenes/Arena.unity", 2);
+        }
+
+        [Fact]
+        public void SceneObjectsDestroyedOnTheServerStayDestroyedForLateJoiners()
+        {
+            var host = Host().Do("load Scenes/Arena");
+            string crateA = Id(host.Expect("object Crate A#"));
+
+            host.Do($"destroy {crateA}").Expect("destroyed Crate A#" + crateA);
+            var client = Join("Cli");
+            client.Expect("object Crate B#");
+            client.Expect("destroyed Crate A#");
+            Assert.Empty(client.Lines("object Crate A#"));
+        }
+
+        [Fact]
+        public void AnUnloadWaitsForTheLoadsBeforeIt()
+        {
+            var game = Start("Solo").Do("offline");
+
+            game.Do("load Scenes/Extra additive; load Scenes/Extra additive; unload Scenes/Extra");
+            game.Expect("scene unloaded Scenes/Extra.unity");
+            Assert.Equal(new[] { "scene loaded Scenes/Extra.unity", "scene unloaded Scenes/Extra.unity" }, game.Lines("scene "));
+        }
+    }
+}
