@@ -23,8 +23,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public event Action<AsyncOperationHandle<T>> Completed;
 
-        /// <summary>Completes at the frame's async stage with what produce gives; null or a throw fails.</summary>
-        internal AsyncOperationHandle(Func<T> produce)
+        /// <summary>Completes at a frame's async stage with what produce gives; null or a throw fails.</summary>
+        internal AsyncOperationHandle(Func<T> produce, bool scene = false)
         {
             Engine.Later(() =>
             {
@@ -38,7 +38,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
                 }
                 Status = Result == null ? AsyncOperationStatus.Failed : AsyncOperationStatus.Succeeded;
                 Completed?.Invoke(this);
-            });
+            }, scene);
         }
     }
 }
@@ -99,7 +99,7 @@ namespace UnityEngine.AddressableAssets
                     throw new ArgumentException("Unknown scene key " + key);
                 }
                 return new SceneInstance { Scene = Engine.LoadNow((string)key, loadMode) };
-            });
+            }, true);
         }
 
         public static AsyncOperationHandle<SceneInstance> UnloadSceneAsync(SceneInstance scene, bool autoReleaseHandle = true)
@@ -112,7 +112,7 @@ namespace UnityEngine.AddressableAssets
                 }
                 Engine.UnloadNow(scene.Scene.data);
                 return scene;
-            });
+            }, true);
         }
     }
 }

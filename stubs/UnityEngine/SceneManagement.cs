@@ -74,7 +74,7 @@ namespace UnityEngine.SceneManagement
             {
                 Engine.LoadNow(sceneName, mode);
                 operation.Complete();
-            });
+            }, true);
             return operation;
         }
 
@@ -91,7 +91,7 @@ namespace UnityEngine.SceneManagement
             {
                 Engine.UnloadNow(scene);
                 operation.Complete();
-            });
+            }, true);
             return operation;
         }
 
