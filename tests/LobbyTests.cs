@@ -40,6 +40,7 @@ namespace HawkNetworking.Tests
         {
             var host = Host();
             var kicked = Join("Kicked");
+            var leaver = Join("Leaver");
             var stays = Join("Stays");
 
             host.Do("kick Kicked 7");
@@ -47,6 +48,8 @@ namespace HawkNetworking.Tests
             kicked.Expect("disconnected");
             host.Expect("server kicked Kicked 7");
             host.Expect("player left Kicked");
+            leaver.Do("disconnect");
+            host.Expect("player left Leaver");
             host.Do("disconnect");
             stays.Expect("disconnected");
             Assert.Empty(stays.Lines("kicked"));
@@ -57,6 +60,7 @@ namespace HawkNetworking.Tests
         {
             var host = Host("host Room 2");
             var first = Join("First");
+            first.Do("info").Expect("info max=2");
             var over = Start("Over").Do("join Room");
 
             over.Expect("disconnected");

@@ -26,6 +26,7 @@ namespace HawkNetworking.Tests
             late.Expect($"object Ball(Clone)#{byObject} owner=False");
             host.Do("local").Expect("local spawned Ball(Clone) initialized=True networked=False");
             Assert.Empty(client.Lines("object Ball(Clone)#", 1).Skip(3));
+            Assert.Empty(host.Lines("Error"));
         }
 
         [Fact]
@@ -77,9 +78,12 @@ namespace HawkNetworking.Tests
         {
             var host = Host();
             var client = Join("Cli");
-            string now = Id(host.Do("spawn object me").Expect("spawn done"));
-            string later = Id(host.Do("spawn object me").Expect("spawn done", 2));
-            string batched = Id(host.Do("spawn object me").Expect("spawn done", 3));
+            // The host's first network id is 0: destroyed before the client has spawned it.
+            host.Do("spawn object me; destroybatch 0");
+            client.Expect("destroyed Ball(Clone)#0");
+            string now = Id(host.Do("spawn object me").Expect("spawn done", 2));
+            string later = Id(host.Do("spawn object me").Expect("spawn done", 3));
+            string batched = Id(host.Do("spawn object me").Expect("spawn done", 4));
             client.Expect($"object Ball(Clone)#{batched}");
 
             host.Do($"destroy {now}").Do($"destroy {later} 1").Do($"destroybatch {batched}");

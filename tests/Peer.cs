@@ -36,10 +36,18 @@ namespace HawkNetworking.Tests
             info.EnvironmentVariables["STEAM_STANDIN_NAME"] = name;
             info.EnvironmentVariables["STEAM_STANDIN_P2P_TIMEOUT"] = timeout;
             process = Process.Start(info);
-            process.OutputDataReceived += (_, e) => Add(e.Data);
-            process.ErrorDataReceived += (_, e) => Add(e.Data);
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            // Threads of their own: Mono's asynchronous reads wait for pool threads, which many peers use up.
+            foreach (var reader in new[] { process.StandardOutput, process.StandardError })
+            {
+                new Thread(() =>
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        Add(line);
+                    }
+                }) { IsBackground = true }.Start();
+            }
         }
 
         /// <summary>A peer taking commands; every peer of one test shares its lobby folder.</summary>
@@ -53,13 +61,10 @@ namespace HawkNetworking.Tests
 
         void Add(string line)
         {
-            if (line != null)
+            lock (lines)
             {
-                lock (lines)
-                {
-                    lines.Add(line);
-                    Monitor.PulseAll(lines);
-                }
+                lines.Add(line);
+                Monitor.PulseAll(lines);
             }
         }
 
@@ -88,7 +93,7 @@ namespace HawkNetworking.Tests
                     var left = deadline - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero)
                     {
-                        throw new Xunit.Sdk.XunitException($"No line '{text}' (#{count}) in:\n" + string.Join("\n", lines));
+                        throw new Xunit.Sdk.XunitException($"No line '{text}' (#{count}) from process {process.Id} (exited: {process.HasExited}) in:\n" + string.Join("\n", lines));
                     }
                     Monitor.Wait(lines, left);
                 }
@@ -290,6 +295,9 @@ namespace HawkNetworking.Tests
                         case "all": manager.HawkSendMessageAll(method, id, payload); break;
                         default: manager.HawkSendMessage(method, id, payload, Player(c[3])); break;
                     }
+                    break;
+                case "info":
+                    Console.WriteLine($"info max={manager.GetServerInformation().maxPlayers}");
                     break;
                 case "stats":
                     Console.WriteLine($"stats sent={manager.GetTotalReliablePacketsSent()}/{manager.GetTotalUnreliablePacketsSent()} batched={manager.GetTotalReliablePacketsBatched()}/{manager.GetTotalUnreliablePacketsBatched()} bytes={manager.GetTotalSendBytes()}/{manager.GetTotalRecievedBytes()}");

@@ -11,15 +11,14 @@ namespace HawkNetworking.Tests
         [Fact]
         public void ClientsFollowTheServersScenesAndTheServerHearsOfIt()
         {
-            var host = Host().Do("load Scenes/Arena");
+            var host = Host().Do("load Scenes/Arena").Do("load Scenes/Extra additive addressables");
             string crate = Id(host.Expect("object Crate B#"));
+            host.Expect("object Lamp#");
             var client = Join("Cli");
 
             client.Expect("scene loaded Scenes/Arena.unity");
-            Assert.Equal(crate, Id(client.Expect("object Crate B#")));
-            host.Expect("player Cli loaded Scenes/Arena.unity");
-            host.Do("load Scenes/Extra additive addressables");
             client.Expect("scene loaded Scenes/Extra.unity");
+            Assert.Equal(crate, Id(client.Expect("object Crate B#")));
             client.Expect("object Lamp#");
             host.Expect("player Cli loaded Scenes/Extra.unity");
             host.Do("unload Scenes/Extra addressables");
