@@ -189,10 +189,6 @@ namespace UnityEngine
 
         public Transform parent { get; private set; }
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public void SetParent(Transform newParent)
         {
             parent?.children.Remove(this);

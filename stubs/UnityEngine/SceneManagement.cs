@@ -105,13 +105,10 @@ namespace UnityEngine
 {
     public class AsyncOperation
     {
-        public bool isDone { get; private set; }
-
         public event Action<AsyncOperation> completed;
 
         internal void Complete()
         {
-            isDone = true;
             completed?.Invoke(this);
         }
     }

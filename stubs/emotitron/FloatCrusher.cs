@@ -32,8 +32,6 @@ namespace emotitron.Compression
 
         public bool AccurateCenter { get; set; }
 
-        public int Bits => bits;
-
         /// <summary>Largest compressed value; also the number of steps across the range.</summary>
         ulong Steps => ((1UL << bits) - 1) - (AccurateCenter ? 1UL : 0UL);
 
