@@ -47,8 +47,11 @@ namespace HawkNetworking.Tests
             owner.Expect($"rpc Ball(Clone)#{ball} unreliable");
             host.Do($"subrpc {ball} all to-sub");
             owner.Expect($"sub rpc #{ball} to-sub");
-            host.Do($"rpc {ball} allbuffered kept");
-            Join("Late").Expect($"rpc Ball(Clone)#{ball} kept");
+            host.Do($"rpc {ball} allbuffered kept-1").Do($"rpc {ball} allbuffered kept-2");
+            var late = Join("Late");
+            late.Expect($"rpc Ball(Clone)#{ball} kept-1");
+            late.Expect($"rpc Ball(Clone)#{ball} kept-2");
+            Assert.Equal(new[] { "kept-1", "kept-2" }, late.Lines("rpc ").Select(x => x.Split(' ')[2]));
             host.Do($"clearbuffered {ball}");
             var last = Join("Last");
             last.Expect($"object Ball(Clone)#{ball}");

@@ -1646,13 +1646,13 @@ namespace HawkNetworking
             networkObjects.Add(networkObject);
             networkObjectsMap.Add(networkid, networkObject);
 
-            for (int i = pendReliableNetworkObjectMessages.Count - 1; i >= 0; i--)
+            for (int i = 0; i < pendReliableNetworkObjectMessages.Count; i++)
             {
                 HawkNetworkObjectLocalMessage message = pendReliableNetworkObjectMessages[i];
                 if (message.networkid == networkid)
                 {
                     networkObject.ReceivePacket(host, message);
-                    pendReliableNetworkObjectMessages.RemoveAt(i);
+                    pendReliableNetworkObjectMessages.RemoveAt(i--);
                 }
             }
         }
