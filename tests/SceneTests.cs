@@ -32,14 +32,21 @@ namespace HawkNetworking.Tests
         }
 
         [Fact]
-        public void SceneObjectsDestroyedOnTheServerStayDestroyedForLateJoiners()
+        public void SceneObjectsMatchOnEveryPeerAndThoseDestroyedOnTheServerStayDestroyedForLateJoiners()
         {
-            var host = Host().Do("load Scenes/Arena");
+            // The scene is loaded before hosting, while the manager hasn't flushed.
+            var host = Start("Hosty").Do("load Scenes/Arena");
+            host.Expect("scene loaded Scenes/Arena.unity");
+            host.Do("host Room").Expect("server created");
             string crateA = Id(host.Expect("object Crate A#"));
+            string crateB = Id(host.Expect("object Crate B#"));
+            var first = Join("First");
+            Assert.Equal(crateA, Id(first.Expect("object Crate A#")));
+            Assert.Equal(crateB, Id(first.Expect("object Crate B#")));
 
             host.Do($"destroy {crateA}").Expect("destroyed Crate A#" + crateA);
             var client = Join("Cli");
-            client.Expect("object Crate B#");
+            Assert.Equal(crateB, Id(client.Expect("object Crate B#")));
             client.Expect("destroyed Crate A#");
             Assert.Empty(client.Lines("object Crate A#"));
         }

@@ -1732,7 +1732,7 @@ namespace HawkNetworking
                     networkBehaviours = new List<HawkNetworkBehaviour> { networkBehaviour };
                     notRegisteredSceneNetworkBehaviours.Add(new KeyValuePair<int, List<HawkNetworkBehaviour>>(sceneHashCode, networkBehaviours));
                 }
-                else
+                else if (!networkBehaviours.Contains(networkBehaviour))
                 {
                     networkBehaviours.Add(networkBehaviour);
                 }
