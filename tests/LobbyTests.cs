@@ -38,7 +38,7 @@ namespace HawkNetworking.Tests
         [Fact]
         public void KickingSendsTheReasonAndTheHostLeavingDisconnectsEveryone()
         {
-            var host = Host();
+            var host = Host().Do("each send 101 unreliable others state");
             var kicked = Join("Kicked");
             var leaver = Join("Leaver");
             var stays = Join("Stays");
@@ -50,6 +50,11 @@ namespace HawkNetworking.Tests
             host.Expect("player left Kicked");
             leaver.Do("disconnect");
             host.Expect("player left Leaver");
+            // Both come back from the same process and are accepted as before.
+            kicked.Do("join Room").Expect("connected", 2);
+            leaver.Do("join Room").Expect("connected", 2);
+            host.Expect("accepted Kicked", 2);
+            host.Expect("accepted Leaver", 2);
             host.Do("disconnect");
             stays.Expect("disconnected");
             Assert.Empty(stays.Lines("kicked"));
@@ -58,7 +63,7 @@ namespace HawkNetworking.Tests
         [Fact]
         public void ThePlayerLimitAndDisconnectAllTurnPlayersAway()
         {
-            var host = Host("host Room 2");
+            var host = Host("host Room 2").Do("each send 101 unreliable others state");
             var first = Join("First");
             first.Do("info").Expect("info max=2");
             var over = Start("Over").Do("join Room");
@@ -68,6 +73,8 @@ namespace HawkNetworking.Tests
             host.Do("kickall");
             first.Expect("disconnected");
             Assert.Empty(first.Lines("kicked"));
+            first.Do("join Room").Expect("connected", 2);
+            host.Expect("accepted First", 2);
         }
 
         [Fact]

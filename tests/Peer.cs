@@ -139,6 +139,7 @@ namespace HawkNetworking.Tests
         static string hostName;
         static int frame;
         static bool joining;
+        static string[] eachFrame;
         static Thread mainThread;
         static readonly AssetReference sharedReference = new AssetReference(BallGuid);
 
@@ -201,6 +202,10 @@ namespace HawkNetworking.Tests
                 if (joining && frame % 100 == 0)
                 {
                     manager.RequestLobbies();
+                }
+                if (eachFrame != null)
+                {
+                    Run(eachFrame);
                 }
                 SteamClient.RunCallbacks();
                 Engine.RunFrame();
@@ -270,6 +275,10 @@ namespace HawkNetworking.Tests
                 case "join":
                     hostName = c[1];
                     joining = true;
+                    break;
+                case "each":
+                    // each COMMAND: runs the command every frame, as a game sends its state
+                    eachFrame = c.Skip(1).ToArray();
                     break;
                 case "list":
                     manager.RequestLobbies();

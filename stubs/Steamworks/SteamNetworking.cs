@@ -4,8 +4,9 @@
 // accepted session or not. Reliable ones are resent until acked and delivered once, in order, per peer;
 // unreliable ones are sent once. A session fails when a datagram is unacked for the timeout and the peer
 // has acked nothing for that long either (a lost unreliable one is forgotten while the peer acks others).
-// The epoch is a random id of the sender's session, so a receiver resets its sequence state when that
-// session restarts. Other kinds of datagram (lobby control) go to SteamMatchmaking.
+// The epoch is a random id of the sender's session, so a receiver resets its sequence state, and drops
+// what it held of the old session, when that session restarts. Other kinds of datagram (lobby control)
+// go to SteamMatchmaking.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +19,7 @@ namespace Steamworks
     {
         const byte Data = 1, Ack = 2;
         const int Header = 18;
-        const double ResendAfter = 0.25;
+        const double ResendAfter = 0.25, RequestAgainAfter = 1;
 
         class Pending
         {
@@ -37,7 +38,8 @@ namespace Steamworks
         class Incoming
         {
             public uint Epoch, NextSeq;
-            public bool Accepted, Requested;
+            public bool Accepted;
+            public double Requested = double.MinValue;
             public readonly Dictionary<uint, byte[]> Early = new Dictionary<uint, byte[]>();
             public readonly List<byte[]> Held = new List<byte[]>();
         }
@@ -52,10 +54,11 @@ namespace Steamworks
         public static event Action<SteamId> OnP2PSessionRequest;
         public static event Action<SteamId, P2PSessionError> OnP2PConnectionFailed;
 
-        // nChannel is ignored: all packets share one queue.
+        // nChannel is ignored: all packets share one queue. Sending to a user accepts their session.
         public static bool SendP2PPacket(SteamId steamid, byte[] data, int length, int nChannel, P2PSend sendType)
         {
             if (socket == null || !steamid.IsValid || data == null || length < 0 || length > data.Length || length > 65000) { return false; }
+            AcceptP2PSessionWithUser(steamid);
             if (!outgoing.TryGetValue(steamid.Value, out Outgoing session))
             {
                 outgoing[steamid.Value] = session = new Outgoing { Epoch = (uint)random.Next(1, int.MaxValue) };
@@ -210,6 +213,7 @@ namespace Steamworks
                 session.Epoch = epoch;
                 session.NextSeq = Get(14);
                 session.Early.Clear();
+                session.Held.Clear();
             }
             byte[] payload = new byte[length - Header];
             Buffer.BlockCopy(received, Header, payload, 0, payload.Length);
@@ -227,7 +231,8 @@ namespace Steamworks
             }
         }
 
-        // Packets of a session not accepted yet are held; the first one asks for the session once.
+        // Packets of a session not accepted yet are held; they ask for the session, again each
+        // RequestAgainAfter seconds while packets keep coming and the request is ignored.
         static void Deliver(SteamId from, Incoming session, byte[] payload)
         {
             if (session.Accepted)
@@ -236,9 +241,9 @@ namespace Steamworks
                 return;
             }
             session.Held.Add(payload);
-            if (!session.Requested)
+            if (SteamClient.Now - session.Requested >= RequestAgainAfter)
             {
-                session.Requested = true;
+                session.Requested = SteamClient.Now;
                 SteamClient.Post(() => OnP2PSessionRequest?.Invoke(from));
             }
         }
