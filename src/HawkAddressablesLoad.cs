@@ -56,8 +56,10 @@ public static class AddressablesManager
                 }
                 else
                 {
-                    // On failure every waiting callback receives null; result stays null, so later
-                    // callers queue on completed.
+                    // On failure every waiting callback receives null, and the entry is dropped so
+                    // that a later request loads the asset again.
+                    loadedAssets.Remove(guid);
+                    assetReference.ReleaseAsset();
                     newData.completed?.Invoke(null);
                 }
             };

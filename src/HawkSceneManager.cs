@@ -112,10 +112,10 @@ public class HawkSceneManager : MonoBehaviour
                 if(localSuccessful)
                     loadedAddressableScenes.Add(sceneData.GetPath(), asyncHandle.Result);
 
-                onComplete?.Invoke(localSuccessful, sceneData, sceneData.GetLoadedScene().path);
-
                 // keep track of currently loading scenes
                 loadingScenes.Remove(sceneData);
+
+                onComplete?.Invoke(localSuccessful, sceneData, sceneData.GetLoadedScene().path);
             };
         }
         else
@@ -123,11 +123,11 @@ public class HawkSceneManager : MonoBehaviour
             var asyncOp = SceneManager.LoadSceneAsync(sceneData.GetPathRaw(), sceneData.loadMode);
             asyncOp.completed += (x) =>
             {
-                // Built-in scene loads are always reported as successful.
-                onComplete?.Invoke(true, sceneData, sceneData.GetLoadedScene().path);
-
                 // keep track of currently loading scenes
                 loadingScenes.Remove(sceneData);
+
+                // Built-in scene loads are always reported as successful.
+                onComplete?.Invoke(true, sceneData, sceneData.GetLoadedScene().path);
             };
         }
 
@@ -191,7 +191,7 @@ public class HawkSceneManager : MonoBehaviour
                     ClearSubScenes();
                 }
 
-                var asyncOp = SceneManager.UnloadSceneAsync(sceneData.GetPath());
+                var asyncOp = SceneManager.UnloadSceneAsync(sceneData.GetPathRaw());
                 asyncOp.completed += x =>
                 {
                     // Built-in scene unloads are always reported as successful.

@@ -66,6 +66,7 @@ public class SerializerDeserializerThread : MonoBehaviour
         // Only the first instance starts a worker thread. Any later copy is destroyed.
         if (!_instance || _instance == this)
         {
+            _instance = this;
             DontDestroyOnLoad(this.gameObject);
             Awake_Checked();
         }
@@ -227,11 +228,21 @@ public class SerializerDeserializerThread : MonoBehaviour
         HawkNetworking.IHawkMessage hawkMessage = null;
 
         // With a cached object, the data is deserialized into that existing instance. Otherwise a
-        // new message of dataType is created.
-        if (threadDeserialize.cachedObject != null)
-            hawkMessage = threadDeserialize.cachedObject.Deserialize(threadDeserialize.data);
-        else
-            hawkMessage = threadDeserialize.data.Deserialize(threadDeserialize.dataType);
+        // new message of dataType is created. Data that fails to deserialize is logged and dropped,
+        // and the worker goes on with the next message.
+        try
+        {
+            if (threadDeserialize.cachedObject != null)
+                hawkMessage = threadDeserialize.cachedObject.Deserialize(threadDeserialize.data);
+            else
+                hawkMessage = threadDeserialize.data.Deserialize(threadDeserialize.dataType);
+        }
+        catch (Exception ex)
+        {
+            Debug.LogError(ex);
+            ReturnRentedCopy(threadDeserialize.data);
+            return;
+        }
 
         if (threadDeserialize.bMainThreadAfterDeserialize)
         {

@@ -215,6 +215,11 @@ public class SteamP2PNetworkManager : HawkNetworkManager
     private void OnLobbyCreated(Result result, Lobby lobby)
     {
         Debug.Log("SteamP2P: OnLobbyCreated");
+        if (result != Result.OK)
+        {
+            OnServerBindFailed();
+            return;
+        }
         this.lobby = lobby;
         // New lobbies start public; SetPublicType can change this later.
         lobby.SetPublic();

@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace HawkNetworking.Tests
@@ -8,7 +9,14 @@ namespace HawkNetworking.Tests
         [Fact]
         public void ListingShowsTheHostsNameVersionAndCountsWhilePublicAndJoinable()
         {
-            var host = Host("host Room 3").Do("version 1.2");
+            // A lobby that the service fails to create fails the host, which can host again.
+            var host = Start("Hosty").Do("info");
+            Directory.Delete(lobbies, true);
+            host.Do("host Room 3").Expect("server bind failed");
+            Assert.Empty(host.Lines("server created"));
+            Directory.CreateDirectory(lobbies);
+            host.Do("host Room 3").Expect("server created");
+            host.Do("version 1.2");
             var lister = Start("Lister");
 
             lister.Do("list").Expect("lobby Room version=1.2 players=1/4");

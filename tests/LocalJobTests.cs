@@ -13,10 +13,14 @@ namespace HawkNetworking.Tests
         {
             var game = Start("Solo");
 
+            game.Do("serializer twice").Expect("Warning: Destroying duplicate object SerializerDeserializerThread");
             game.Do("serialize main").Expect("serialized Ann main=True");
             game.Do("serialize worker").Expect("serialized Ann main=False");
             game.Do("deserialize main type").Expect("deserialized 7 3,4 same=False main=True");
             game.Do("deserialize worker cached").Expect("deserialized 7 3,4 same=True main=False");
+            // Data that can't be read is dropped, and the worker goes on.
+            game.Do("deserialize worker broken").Expect("Error: System.IO.EndOfStreamException");
+            game.Do("deserialize main type").Expect("deserialized 7 3,4 same=False main=True", 2);
         }
 
         [Fact]
@@ -39,9 +43,13 @@ namespace HawkNetworking.Tests
             var game = Start("Solo");
 
             game.Do("asset load; asset load").Expect("asset Ball loaded=True", 2);
+            game.Do("prefabs").Expect("prefabs 1");
             game.Do("asset release").Expect("asset released loaded=True");
             game.Do("asset release").Expect("asset released loaded=False");
             game.Do("asset load").Expect("asset Ball loaded=True", 3);
+            // A load that failed is started again by the next request.
+            game.Do("asset load late").Expect("asset  loaded=");
+            game.Do("asset make late; asset load late").Expect("asset Late loaded=True");
         }
     }
 }

@@ -132,6 +132,7 @@ namespace HawkNetworking.Tests
         // ---- The child process ----
 
         const string BallGuid = "2b0e6f3c-91a4-4d57-8c1e-5f3a7b9d2e10";
+        const string LateGuid = "7c4d2a19-5e83-4b6f-a0d7-3e9b1c8f6a25";
         static readonly ConcurrentQueue<string> commands = new ConcurrentQueue<string>();
         static HawkNetworkManager manager;
         static AssetReference ballReference;
@@ -141,7 +142,7 @@ namespace HawkNetworking.Tests
         static bool joining;
         static string[] eachFrame;
         static Thread mainThread;
-        static readonly AssetReference sharedReference = new AssetReference(BallGuid);
+        static readonly AssetReference lateReference = new AssetReference(LateGuid);
 
         static bool IsMain => Thread.CurrentThread == mainThread;
 
@@ -229,6 +230,7 @@ namespace HawkNetworking.Tests
                     manager.SetServerName(hostName);
                 }
             };
+            manager.onServerBindFailed += () => Console.WriteLine("server bind failed");
             manager.onConnect += () => Console.WriteLine("connected");
             manager.onDisconnect += () => Console.WriteLine("disconnected");
             manager.onPlayerAccepted += x => Console.WriteLine("accepted " + x.Name);
@@ -427,9 +429,15 @@ namespace HawkNetworking.Tests
                     // serialize main|worker: the result is read back in the callback, on the thread named.
                     SerializerDeserializerThread.Instance.Serialize(new HawkPlayerInfoMessage { PlayerName = "Ann" }, data => Console.WriteLine($"serialized {data.Deserialize<HawkPlayerInfoMessage>().PlayerName} main={IsMain}"), c[1] == "main");
                     break;
+                case "serializer":
+                    // serializer twice: two copies, as a scene holding one loaded twice
+                    new GameObject().AddComponent<SerializerDeserializerThread>();
+                    new GameObject().AddComponent<SerializerDeserializerThread>();
+                    break;
                 case "deserialize":
                     // deserialize main|worker type|cached
-                    var bytes = new HawkScenesDestroyObjects { sceneIndex = 7, uniqueSceneCodes = { 3, 4 } }.SerializeNonAlloc();
+                    // deserialize worker broken: no bytes, which can't be read
+                    var bytes = c[2] == "broken" ? new ArraySegment<byte>(new byte[0]) : new HawkScenesDestroyObjects { sceneIndex = 7, uniqueSceneCodes = { 3, 4 } }.SerializeNonAlloc();
                     var cached = new HawkScenesDestroyObjects();
                     OnThreadDeserialized print = x => Console.WriteLine($"deserialized {((HawkScenesDestroyObjects)x).sceneIndex} {string.Join(",", ((HawkScenesDestroyObjects)x).uniqueSceneCodes)} same={x == cached} main={IsMain}");
                     if (c[2] == "cached")
@@ -442,16 +450,25 @@ namespace HawkNetworking.Tests
                     }
                     break;
                 case "asset":
-                    // asset load|release: shared loads of one GUID, counted
+                    // asset load|release|make [late]: shared loads of the registered ball's GUID, counted, or of
+                    // a GUID that has no asset until "make late"
+                    var reference = c.Length > 2 ? lateReference : ballReference;
                     if (c[1] == "load")
                     {
-                        sharedReference.LoadAssetAsync_Fix(x => Console.WriteLine($"asset {x?.name} loaded={sharedReference.IsValid()}"));
+                        reference.LoadAssetAsync_Fix(x => Console.WriteLine($"asset {x?.name} loaded={reference.IsValid()}"));
+                    }
+                    else if (c[1] == "make")
+                    {
+                        Engine.CreatePrefab(LateGuid, "Late");
                     }
                     else
                     {
-                        sharedReference.ReleaseAssetAsync_Fix();
-                        Console.WriteLine("asset released loaded=" + sharedReference.IsValid());
+                        reference.ReleaseAssetAsync_Fix();
+                        Console.WriteLine("asset released loaded=" + reference.IsValid());
                     }
+                    break;
+                case "prefabs":
+                    Console.WriteLine("prefabs " + manager.GetNetworkPrefabs<TestBehaviour>().Length);
                     break;
             }
         }

@@ -59,6 +59,9 @@ namespace HawkNetworking.Tests
             game.Do("load Scenes/Extra additive; load Scenes/Extra additive; unload Scenes/Extra");
             game.Expect("scene unloaded Scenes/Extra.unity");
             Assert.Equal(new[] { "scene loaded Scenes/Extra.unity", "scene unloaded Scenes/Extra.unity" }, game.Lines("scene "));
+            // A scene requested by its name alone.
+            game.Do("load Extra additive").Expect("scene loaded Extra.unity");
+            game.Do("unload Extra").Expect("scene unloaded Scenes/Extra.unity", 2);
         }
     }
 }

@@ -100,6 +100,7 @@ namespace HawkNetworking
                 Destroy(gameObject);
                 return;
             }
+            m_Instance = this;
 
             queuedPackets = new Dictionary<HawkConnection, QueuePacketsData>[Enum.GetValues(typeof(HawkDeliveryMethod)).Length];
             for (int i = 0; i < queuedPackets.Length; i++)
@@ -939,7 +940,7 @@ namespace HawkNetworking
                 try
                 {
                     queuedReader.SeekZero();
-                    queuedReader.Replace(data.Array, data.Count);
+                    queuedReader.Set(data);
                     queuedMessagesCache_Recieve.Deserialize(queuedReader);
                     for (int i = 0; i < queuedMessagesCache_Recieve.messages.Count; i++)
                     {
@@ -1077,7 +1078,7 @@ namespace HawkNetworking
             //Existing scene destroyed
             if (IsServer()) { return; }
 
-            HawkScenesDestroyObjects message = data.Array.Deserialize<HawkScenesDestroyObjects>();
+            HawkScenesDestroyObjects message = data.Deserialize<HawkScenesDestroyObjects>();
             if(destroyedSceneObjectsUniqueSceneCode.TryGetValue(message.sceneIndex, out List<int> objectids))
             {
                 objectids.AddRange(message.uniqueSceneCodes);
@@ -1114,7 +1115,7 @@ namespace HawkNetworking
 
         private void OnHandleMessage_SceneUnloaded(HawkConnection sender, ArraySegment<byte> data)
         {
-            LoadUnloadSceneData message = data.Array.Deserialize<LoadUnloadSceneData>();
+            LoadUnloadSceneData message = data.Deserialize<LoadUnloadSceneData>();
 
             if (IsServer())
             {
@@ -1128,7 +1129,7 @@ namespace HawkNetworking
 
         private void OnHandleMessage_SceneLoaded(HawkConnection sender, ArraySegment<byte> data)
         {
-            LoadUnloadSceneData message = data.Array.Deserialize<LoadUnloadSceneData>();
+            LoadUnloadSceneData message = data.Deserialize<LoadUnloadSceneData>();
 
             if (IsServer())
             {
@@ -1204,7 +1205,7 @@ namespace HawkNetworking
         {
             if (IsServer()) { return; }
 
-            var message = data.Array.Deserialize<HawkSpawnNetworkPrefab>();
+            var message = data.Deserialize<HawkSpawnNetworkPrefab>();
             pendPrefabs.Add(message);
         }
         List<HawkNetworkBehaviour> instantiateCache = new List<HawkNetworkBehaviour>(10);
@@ -1783,6 +1784,8 @@ namespace HawkNetworking
 
         protected virtual void OnDestroy()
         {
+            // A duplicate destroyed in Awake leaves the live manager and its session alone.
+            if (m_Instance && m_Instance != this) { return; }
             m_ShuttingDown = true;
             Disconnect();
 
@@ -2460,7 +2463,7 @@ namespace HawkNetworking
 
             for(int i = 0; i < registeredNetworkBehaviours.Count; i++)
             {
-                if((object)registeredNetworkBehaviours[i] is T asset)
+                if((registeredNetworkBehaviours[i].Asset as GameObject)?.GetComponent<T>() is T asset && asset)
                 {
                     data.Add(asset as T);
                 }

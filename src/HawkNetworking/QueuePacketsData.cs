@@ -18,17 +18,17 @@ namespace HawkNetworking
 
         public bool Append(ArraySegment<byte> arraySegment)
         {
-            return Append(arraySegment.Array, arraySegment.Count);
+            return Append(arraySegment.Array, arraySegment.Count, arraySegment.Offset);
         }
 
-        public bool Append(byte[] data, int length)
+        public bool Append(byte[] data, int length, int offset = 0)
         {
             int projectedBatchLenth = batchedLength + length;
             if (projectedBatchLenth >= batchedBytes.Length)
                 return false;
             if (messageCount >= 255)
                 return false;
-            Array.Copy(data, 0, batchedBytes, batchedLength, length);
+            Array.Copy(data, offset, batchedBytes, batchedLength, length);
             batchedLength = projectedBatchLenth;
             ++messageCount;
             return true;

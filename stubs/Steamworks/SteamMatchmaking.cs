@@ -38,7 +38,8 @@ namespace Steamworks
         public static LobbyQuery LobbyList => new LobbyQuery();
 
         // A private, joinable lobby owned by this process; the task completes and OnLobbyCreated then
-        // OnLobbyEntered are raised on the next RunCallbacks.
+        // OnLobbyEntered are raised on the next RunCallbacks. A lobby whose file can't be written in the
+        // lobby folder isn't created: OnLobbyCreated reports Fail and the task gives null.
         public static Task<Lobby?> CreateLobbyAsync(int maxMembers)
         {
             if (!SteamClient.IsValid) { return Task.FromResult<Lobby?>(null); }
@@ -51,8 +52,17 @@ namespace Steamworks
             while (File.Exists(LobbyState.PathOf(id)));
             LobbyState state = new LobbyState { Id = id, AppId = SteamClient.AppId, Owner = SteamClient.Me, Max = maxMembers };
             state.Members.Add(SteamClient.Me);
-            joined[id] = state;
             state.Save();
+            if (!File.Exists(LobbyState.PathOf(id)))
+            {
+                SteamClient.Post(() =>
+                {
+                    OnLobbyCreated?.Invoke(Result.Fail, new Lobby());
+                    task.SetResult(null);
+                });
+                return task.Task;
+            }
+            joined[id] = state;
             Lobby lobby = new Lobby { Id = id };
             SteamClient.Post(() =>
             {

@@ -56,6 +56,7 @@ namespace UnityEngine.AddressableAssets
     public class AssetReference
     {
         private bool loaded;
+        private Object asset;
 
         public AssetReference(string guid)
         {
@@ -69,6 +70,9 @@ namespace UnityEngine.AddressableAssets
         /// <summary>Whether the asset is loaded through this reference and not released yet.</summary>
         public bool IsValid() => loaded;
 
+        /// <summary>The asset this reference has loaded; null until then and after its release.</summary>
+        public Object Asset => asset;
+
         public AsyncOperationHandle<T> LoadAssetAsync<T>() where T : class
         {
             if (loaded)
@@ -77,10 +81,14 @@ namespace UnityEngine.AddressableAssets
                 return new AsyncOperationHandle<T>(() => null);
             }
             loaded = true;
-            return new AsyncOperationHandle<T>(() => Engine.FindPrefab(AssetGUID) as T);
+            return new AsyncOperationHandle<T>(() => (asset = Engine.FindPrefab(AssetGUID)) as T);
         }
 
-        public void ReleaseAsset() => loaded = false;
+        public void ReleaseAsset()
+        {
+            loaded = false;
+            asset = null;
+        }
 
         public AsyncOperationHandle<GameObject> InstantiateAsync(Vector3 position, Quaternion rotation)
         {
