@@ -57,9 +57,13 @@ public static class AddressablesManager
                 else
                 {
                     // On failure every waiting callback receives null, and the entry is dropped so
-                    // that a later request loads the asset again.
-                    loadedAssets.Remove(guid);
-                    assetReference.ReleaseAsset();
+                    // that a later request loads the asset again. An entry already released, or
+                    // replaced by a newer load, is left to its own holders.
+                    if (loadedAssets.TryGetValue(guid, out AddressablesLoaded current) && current == newData)
+                    {
+                        loadedAssets.Remove(guid);
+                        assetReference.ReleaseAsset();
+                    }
                     newData.completed?.Invoke(null);
                 }
             };
