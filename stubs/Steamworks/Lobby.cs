@@ -80,8 +80,9 @@ namespace Steamworks
             + (full ? $"members={string.Join(",", Members)}\nupdated={Updated}\n" : "")
             + string.Concat(Data.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => $"data.{Uri.EscapeDataString(p.Key)}={Uri.EscapeDataString(p.Value)}\n"));
 
-        // Writes a temp file and renames it over the lobby file; a failed write is retried on the next refresh.
-        public void Save()
+        // Writes a temp file and renames it over the lobby file; a failed write gives false and is retried on the
+        // next refresh.
+        public bool Save()
         {
             Updated = DateTime.UtcNow.Ticks;
             string path = PathOf(Id), temp = path + "." + SteamClient.Me + ".tmp";
@@ -90,8 +91,9 @@ namespace Steamworks
                 File.WriteAllText(temp, Format(true));
                 if (File.Exists(path)) { File.Replace(temp, path, null); }
                 else { File.Move(temp, path); }
+                return true;
             }
-            catch (IOException) { }
+            catch (IOException) { return false; }
         }
 
         public static LobbyState Load(ulong id)

@@ -52,8 +52,7 @@ namespace Steamworks
             while (File.Exists(LobbyState.PathOf(id)));
             LobbyState state = new LobbyState { Id = id, AppId = SteamClient.AppId, Owner = SteamClient.Me, Max = maxMembers };
             state.Members.Add(SteamClient.Me);
-            state.Save();
-            if (!File.Exists(LobbyState.PathOf(id)))
+            if (!state.Save())
             {
                 SteamClient.Post(() =>
                 {
