@@ -49,7 +49,7 @@ public class LoadUnloadSceneData : HawkNetworking.IHawkMessage
     }
     public void Serialize(HawkNetworking.HawkNetWriter writer)
     {
-        writer.Write(mode == LoadUnloadSceneMode.Load ? true : false);
+        writer.Write(mode == LoadUnloadSceneMode.Load);
         writer.Write(pathRaw);
         writer.Write(bAddressables);
         writer.Write((byte)loadMode);

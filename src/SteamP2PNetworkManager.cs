@@ -109,7 +109,7 @@ public class SteamP2PNetworkManager : HawkNetworkManager
         // Iterates backwards so the list may shrink while sessions are closed.
         for (int i = count - 1; i >= 0; i--)
         {
-            SteamConnection connection = connections[i] is SteamConnection ? (SteamConnection)connections[i] : null;
+            SteamConnection connection = connections[i] as SteamConnection;
             if (connection != null)
             {
                 // No session exists with ourselves, so the local connection is skipped.

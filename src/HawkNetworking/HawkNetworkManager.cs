@@ -1829,7 +1829,6 @@ namespace HawkNetworking
                     var packetsData = pairs.Value;
                     if (packetsData.ContainsData())
                     {
-                        var data = packetsData.GetArraySegment();
                         SendQueuedMessage((HawkDeliveryMethod)deliveryMethodIndex, pairs.Key, packetsData);
                         packetsData.Clear();
                     }
@@ -2200,8 +2199,7 @@ namespace HawkNetworking
 
             if (IsServer())
             {
-                var networkBehavioursData = networkBehaviours;
-                GetSceneObjectsMessage(ref sceneObjectsMessageCache, sceneHashCode, networkBehavioursData);
+                GetSceneObjectsMessage(ref sceneObjectsMessageCache, sceneHashCode, networkBehaviours);
                 var payload = sceneObjectsMessageCache.SerializeNonAlloc();
                 HawkSendMessageOthers(HawkDeliveryMethod.Reliable, (byte)HawkMessageID.SCENEOBJECTS, payload);
             }
@@ -2465,7 +2463,7 @@ namespace HawkNetworking
             {
                 if((registeredNetworkBehaviours[i].Asset as GameObject)?.GetComponent<T>() is T asset && asset)
                 {
-                    data.Add(asset as T);
+                    data.Add(asset);
                 }
             }
 
