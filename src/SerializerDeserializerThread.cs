@@ -278,7 +278,7 @@ public class SerializerDeserializerThread : MonoBehaviour
     }
 
     public void Deserialize(ArraySegment<byte> data, Type dataType, OnThreadDeserialized onDeserialized,
-        bool bMainThreadAfterSerialize)
+        bool bMainThreadAfterDeserialize)
     {
         HawkMessageThreadDeserialize threadDeserialize = default;
         // The data is copied into a rented buffer because the caller's segment may be reused
@@ -286,7 +286,7 @@ public class SerializerDeserializerThread : MonoBehaviour
         threadDeserialize.data = MakeRentedCopy(data);
         threadDeserialize.dataType = dataType;
         threadDeserialize.onDeserialized = onDeserialized;
-        threadDeserialize.bMainThreadAfterDeserialize = bMainThreadAfterSerialize;
+        threadDeserialize.bMainThreadAfterDeserialize = bMainThreadAfterDeserialize;
 
         lock (lockThread)
         {

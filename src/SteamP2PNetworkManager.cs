@@ -336,12 +336,12 @@ public class SteamP2PNetworkManager : HawkNetworkManager
     {
         List<HawkLobby> lobbies = new List<HawkLobby>();
 
-        Lobby[] GetLobbyList = await SteamMatchmaking.LobbyList.FilterDistanceWorldwide().RequestAsync();
-        if (GetLobbyList != null)
+        Lobby[] lobbyList = await SteamMatchmaking.LobbyList.FilterDistanceWorldwide().RequestAsync();
+        if (lobbyList != null)
         {
-            for (int i = 0; i < GetLobbyList.Length; i++)
+            for (int i = 0; i < lobbyList.Length; i++)
             {
-                Lobby lobby = GetLobbyList[i];
+                Lobby lobby = lobbyList[i];
                 HawkSteamLobby hawkLobby = new HawkSteamLobby(lobby);
                 lobbies.Add(hawkLobby);
 

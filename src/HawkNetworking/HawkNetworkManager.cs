@@ -1716,7 +1716,7 @@ namespace HawkNetworking
             var sceneHandle = networkBehaviour.gameObject.scene;
             int sceneHashCode = sceneHandle.path.GetHashCode();
 
-            if (!IsAlreadyingRegisteringSceneBehaviours(sceneHashCode))
+            if (!IsAlreadyRegisteringSceneBehaviours(sceneHashCode))
             {
                 List<HawkNetworkBehaviour> networkBehaviours = null;
                 for(int i = 0; i < notRegisteredSceneNetworkBehaviours.Count; i++)
@@ -1744,7 +1744,7 @@ namespace HawkNetworking
         {
             var sceneHashCode = scene.path.GetHashCode();
 
-            if (!IsAlreadyingRegisteringSceneBehaviours(sceneHashCode))
+            if (!IsAlreadyRegisteringSceneBehaviours(sceneHashCode))
             {
                 List<HawkNetworkBehaviour> notRegisteredNetworkBehaviours = null;
                 for (int i = 0; i < notRegisteredSceneNetworkBehaviours.Count; i++)
@@ -1769,7 +1769,7 @@ namespace HawkNetworking
         }
 
         protected List<KeyValuePair<int, int>> registeringSceneBehavioursInstances = new List<KeyValuePair<int, int>>();
-        private bool IsAlreadyingRegisteringSceneBehaviours(int sceneHashCode)
+        private bool IsAlreadyRegisteringSceneBehaviours(int sceneHashCode)
         {
             for (int i = 0; i < registeringSceneBehavioursInstances.Count; i++)
             {
@@ -1952,8 +1952,8 @@ namespace HawkNetworking
         {
             while (true)
             {
-                int randomCount = Mathf.Min(2, pendRemoveNetworkObjects.Count);
-                for(int i = 0; i < randomCount && pendRemoveNetworkObjects.Count > 0; i++)
+                int removeCount = Mathf.Min(2, pendRemoveNetworkObjects.Count);
+                for(int i = 0; i < removeCount && pendRemoveNetworkObjects.Count > 0; i++)
                 {
                     var networkObject = pendRemoveNetworkObjects[pendRemoveNetworkObjects.Count - 1];
                     pendRemoveNetworkObjects.RemoveAt(pendRemoveNetworkObjects.Count - 1);
