@@ -19,7 +19,7 @@ namespace HawkNetworking
         private const byte Messageid_RPC = 1;
         private const byte Messageid_Owner = 2;
         private const byte Messageid_Destroy = 3;
-        private const byte Packetid_NetworkObjectMessage = 4;
+        private const byte Packetid_NetworkObjectMessage = (byte)HawkMessageID.SYNCVAR;
         private uint networkid;
 
         public HawkAction<bool> ownershipChanged = new HawkAction<bool>();
